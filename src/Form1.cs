@@ -546,11 +546,14 @@ namespace BralaNex
 
 		private void clear_btn_Click(object sender, System.EventArgs e)
 		{
-			while(files_list.SelectedIndices.Count > 0)
+			// The selection is copied first because removing an item clears it under Mono; the
+			// rows go from last to first so the earlier indices stay valid, and info_list is
+			// removed at the same index to keep both lists row-aligned.
+			int[] selected = new int[files_list.SelectedIndices.Count];
+			files_list.SelectedIndices.CopyTo(selected, 0);
+			for(int count = selected.Length - 1; count >= 0; count--)
 			{
-				// Index 0 is re-read each pass because removing an item renumbers the selection;
-				// info_list is removed at the same index to keep both lists row-aligned.
-				int index = files_list.SelectedIndices[0];
+				int index = selected[count];
 				files_list.Items.RemoveAt(index);
 				info_list.Items.RemoveAt(index);	
 			}

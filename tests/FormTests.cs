@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -31,6 +32,36 @@ public class FormTests : IDisposable
     T Get<T>(string name) where T : Control
     {
         return (T)form.Controls.Find(name, true)[0];
+    }
+
+    List<string> Items(string list)
+    {
+        List<string> items = new List<string>();
+        foreach (object item in Get<ListBox>(list).Items)
+        {
+            items.Add(item.ToString());
+        }
+        return items;
+    }
+
+    static string Ffmpeg(string name, string input)
+    {
+        string path = Path.Combine(Dir, name);
+        Process.Start(new ProcessStartInfo("ffmpeg", "-loglevel quiet -y " + input + " \"" + path + "\"") { UseShellExecute = false }).WaitForExit();
+        return path;
+    }
+
+    static string Clip(string name, int seconds, string rate)
+    {
+        return Ffmpeg(name, "-f lavfi -i testsrc=size=640x360:rate=" + rate + ":duration=" + seconds
+            + " -f lavfi -i sine=duration=" + seconds + " -c:v mpeg2video -c:a mp2");
+    }
+
+    void Drop(params string[] files)
+    {
+        DataObject data = new DataObject(DataFormats.FileDrop, files);
+        typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(form, new object[] { new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
     }
 
     // Pumps the window until the condition holds.
@@ -77,5 +108,38 @@ public class FormTests : IDisposable
         typeof(NotifyIcon).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tray, new object[] { EventArgs.Empty });
         Assert.False(tray.Visible);
         Assert.Equal(FormWindowState.Normal, form.WindowState);
+    }
+
+    [Fact]
+    public void DroppedMediaFilesAreProbedAndOthersIgnored()
+    {
+        string clip = Clip("drop.mpg", 1, "25");
+        string gone = Path.Combine(Dir, "gone.avi");
+        string text = Path.Combine(Dir, "notes.txt");
+        File.WriteAllText(text, "text");
+
+        Drop(clip, gone, text);
+
+        Assert.Equal(new[] { clip, gone }, Items("files_list"));
+        Assert.Equal(new[] { "640x360, 1.778, 25.000", "Fail" }, Items("info_list"));
+    }
+
+    [Fact]
+    public void EraseRemovesTheSelectedRowsFromBothLists()
+    {
+        ListBox files = Get<ListBox>("files_list");
+        ListBox info = Get<ListBox>("info_list");
+        for (int i = 0; i < 4; i++)
+        {
+            files.Items.Add("file" + i);
+            info.Items.Add("info" + i);
+        }
+        files.SetSelected(1, true);
+        files.SetSelected(3, true);
+
+        Get<Button>("clear_btn").PerformClick();
+
+        Assert.Equal(new[] { "file0", "file2" }, Items("files_list"));
+        Assert.Equal(new[] { "info0", "info2" }, Items("info_list"));
     }
 }

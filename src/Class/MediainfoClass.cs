@@ -46,7 +46,7 @@ namespace BralaNex.Class
                 ProcessStartInfo processStartInfo = new ProcessStartInfo(battxtpath);
                 processStartInfo.CreateNoWindow = true;
                 processStartInfo.FileName = battxtpath;
-                processStartInfo.WorkingDirectory = "C:\\";
+                processStartInfo.WorkingDirectory = Path.GetPathRoot(Application.StartupPath);
                 processStartInfo.Arguments = arg1;
                 processStartInfo.RedirectStandardOutput = true;//콘솔창과 리다이렉션
                 processStartInfo.UseShellExecute = false;//쉘을 사용할것인지 그것이 문제
@@ -96,8 +96,10 @@ namespace BralaNex.Class
                             switch (splitTemp[0].TrimEnd())
                             {
                                 // The first occurrence wins for these fields, because later
-                                // sections (for example audio) repeat them. Width, height, aspect
-                                // ratio and frame count take the last occurrence instead.
+                                // sections (for example audio) repeat them, and the display aspect
+                                // ratio comes first as a decimal ("1.778"), then as "16:9". Width,
+                                // height, aspect ratio and frame count take the last occurrence
+                                // instead.
                                 case "File size":
                                     if (_filesize == "0")
                                     {
@@ -118,6 +120,12 @@ namespace BralaNex.Class
                                     break;
                                 case "Aspect ratio":
                                     _scale = splitTemp[1].Trim();
+                                    break;
+                                case "Display aspect ratio":
+                                    if (_scale == "0")
+                                    {
+                                        _scale = splitTemp[1].Trim();
+                                    }
                                     break;
                                 case "Frame rate":
                                     if (_fps == "0")
