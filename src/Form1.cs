@@ -715,20 +715,18 @@ namespace BralaNex
 		}
 
 		/// <summary>
-		/// Matches by exact process name without extension and kills every live instance.
+		/// Matches by process name without extension and kills every live instance.
 		/// </summary>
 		private void kill_Application(string program)
 		{
-			System.Diagnostics.Process[] process = System.Diagnostics.Process.GetProcesses();
+			// By name, because under Mono reading the name of a process that has just exited throws.
+			System.Diagnostics.Process[] process = System.Diagnostics.Process.GetProcessesByName(program);
 			
 			foreach(System.Diagnostics.Process p in process)
 			{				
-				if(p.ProcessName == program)
+				if(p.HasExited == false)
 				{
-					if(p.HasExited == false)
-					{
-						p.Kill();
-					}
+					p.Kill();
 				}
 			}
 			process.Initialize();

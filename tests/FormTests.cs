@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using BralaNex;
+using BralaNex.Class;
 using Xunit;
 
 // Form1 keeps ouput.ini and Temp beside the exe: one class, so one test at a time.
@@ -12,6 +14,7 @@ public class FormTests : IDisposable
 {
     static readonly string Dir = Path.Combine(Path.GetTempPath(), "bralanex-tests");
     readonly Form1 form;
+    readonly List<string> rows = new List<string>();
 
     public FormTests()
     {
@@ -19,12 +22,20 @@ public class FormTests : IDisposable
         form = new Form1();
         form.Show();
         Application.DoEvents();
+        // Every row change goes through setInfoList's Refresh: record each state of the list.
+        Get<ListBox>("info_list").Invalidated += (s, e) => rows.Add(string.Join("|", Items("info_list")));
     }
 
     public void Dispose()
     {
+        // An encode left running by a failed test: stop it first, as closing would ask.
+        foreach (Process p in Process.GetProcessesByName("mencoder"))
+        {
+            p.Kill();
+        }
         if (!form.IsDisposed)
         {
+            Until(() => Get<Button>("encoding_btn").Enabled, "encode did not end");
             form.Close();
         }
     }
@@ -65,15 +76,31 @@ public class FormTests : IDisposable
     }
 
     // Pumps the window until the condition holds.
-    static void Until(Func<bool> done, string what)
+    static void Until(Func<bool> done, string what, int seconds = 120)
     {
         Stopwatch watch = Stopwatch.StartNew();
         while (!done())
         {
-            Assert.True(watch.Elapsed.TotalSeconds < 120, what);
+            Assert.True(watch.Elapsed.TotalSeconds < seconds, what);
             Application.DoEvents();
             System.Threading.Thread.Sleep(20);
         }
+    }
+
+    void WaitForEncode()
+    {
+        Until(() => Get<ListBox>("files_list").Items.Count == 0, "encode did not finish");
+    }
+
+    static string OutputFolder(string name)
+    {
+        string folder = Path.Combine(Dir, name);
+        if (Directory.Exists(folder))
+        {
+            Directory.Delete(folder, true);
+        }
+        Directory.CreateDirectory(folder);
+        return folder;
     }
 
     [Fact]
@@ -141,5 +168,81 @@ public class FormTests : IDisposable
 
         Assert.Equal(new[] { "file0", "file2" }, Items("files_list"));
         Assert.Equal(new[] { "info0", "info2" }, Items("info_list"));
+    }
+
+    [Fact]
+    public void EncodeMakesADpgInTheOutputFolder()
+    {
+        string clip = Clip("movie.mpg", 2, "25");
+        File.WriteAllText(Path.Combine(Dir, "movie.smi"), "<SAMI><BODY>\n<SYNC Start=0><P>안녕\n<SYNC Start=1000><P>&nbsp;\n</BODY></SAMI>\n", new UTF8Encoding(true));
+        string gone = Path.Combine(Dir, "gone.avi");
+        string output = OutputFolder("out");
+        form.getOutputTextBox().Text = output;
+        Drop(clip, gone);
+
+        Get<Button>("encoding_btn").PerformClick();
+        WaitForEncode();
+
+        Assert.Contains("Vedio Encoding|Fail", rows);
+        Assert.Contains("Making DPG|Fail", rows);
+        // The Fail row is skipped, yet marked Complete.
+        Assert.Contains("Complete|Complete", rows);
+        Assert.Equal(new[] { Path.Combine(output, "movie.dpg") }, Directory.GetFiles(output));
+        byte[] dpg = File.ReadAllBytes(Path.Combine(output, "movie.dpg"));
+        Assert.Equal("DPG0", Encoding.ASCII.GetString(dpg, 0, 4));
+        Assert.Equal(25 * 256, BitConverter.ToInt32(dpg, 8));
+        Assert.Empty(Directory.GetFiles(Path.Combine(Application.StartupPath, "Temp"), "movie*"));
+    }
+
+    [Fact]
+    public void CancelStopsTheRunningEncode()
+    {
+        // Ten minutes of noise: mencoder takes seconds on it.
+        string part = Ffmpeg("noise.mpg", "-f lavfi -i testsrc=size=320x180:rate=25:duration=2,noise=alls=60:allf=t -f lavfi -i sine=duration=2 -c:v mpeg2video -c:a mp2");
+        string clip = Ffmpeg("long.mpg", "-stream_loop 300 -i \"" + part + "\" -c copy");
+        string output = OutputFolder("cancel");
+        form.getOutputTextBox().Text = output;
+        Drop(clip, Clip("after.mpg", 1, "25"));
+
+        Get<Button>("encoding_btn").PerformClick();
+        Until(() => Process.GetProcessesByName("mencoder").Length > 0, "mencoder did not start");
+        Get<Button>("cancel_btn").PerformClick();
+        Until(() => Process.GetProcessesByName("mencoder").Length == 0, "mencoder was not killed", 2);
+        WaitForEncode();
+
+        // The file after it is left as it was.
+        Assert.Contains("Cancel|640x360, 1.778, 25.000", rows);
+        Assert.Empty(Directory.GetFiles(output));
+        File.Delete(clip);
+    }
+
+    [Fact]
+    public void A2997FpsClipIsEncodedAt15Fps()
+    {
+        string clip = Clip("ntsc.mpg", 1, "30000/1001");
+        EncodingClass encoder = new EncodingClass(clip, "1.778", new MediainfoClass(clip).getFPS(), form);
+
+        encoder.VideoEncoding();
+
+        Assert.Equal("15.000", new MediainfoClass(Path.Combine(Application.StartupPath, "Temp", "ntsc.m1v")).getFPS());
+    }
+
+    [Fact]
+    public void SmiIsCopiedAsUtf8WithBom()
+    {
+        string plain = Path.Combine(Dir, "plain.smi");
+        string wide = Path.Combine(Dir, "wide.smi");
+        string copy = Path.Combine(Dir, "copy.smi");
+        File.WriteAllText(plain, "<P>자막</P>", new UTF8Encoding(false));
+        File.WriteAllText(wide, "<P>자막</P>", Encoding.Unicode);
+
+        foreach (string smi in new[] { plain, wide })
+        {
+            Assert.True(new SmiClass(smi, copy).Convert());
+            byte[] bytes = File.ReadAllBytes(copy);
+            Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, new[] { bytes[0], bytes[1], bytes[2] });
+            Assert.Equal("<P>자막</P>", Encoding.UTF8.GetString(bytes, 3, bytes.Length - 3));
+        }
+        Assert.False(new SmiClass(Path.Combine(Dir, "none.smi"), copy).Convert());
     }
 }

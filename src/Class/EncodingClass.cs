@@ -86,14 +86,14 @@ namespace BralaNex.Class
                 // Replace removes every occurrence of the extension text, not just the trailing
                 // one. For example "a.avi.avi" becomes "a".
                 string tempname = tfile.Name.Replace(tfile.Extension, "");
-                string outpath = System.Windows.Forms.Application.StartupPath + "\\Temp";
+                string outpath = Path.Combine(System.Windows.Forms.Application.StartupPath, "Temp");
                 // The subtitle file is expected next to the video, with the same name and an .smi
                 // extension.
                 _smiorigin = tfile.FullName.Replace(tfile.Extension, ".smi");
-                _sminame = outpath + "\\" + tempname + "_utf.smi";
-                _videoname = outpath + "\\" + tempname + ".m1v";
-                _audioname = outpath + "\\" + tempname + ".mp2";
-                _dpgname = outpath + "\\" + tempname + ".dpg";
+                _sminame = Path.Combine(outpath, tempname + "_utf.smi");
+                _videoname = Path.Combine(outpath, tempname + ".m1v");
+                _audioname = Path.Combine(outpath, tempname + ".mp2");
+                _dpgname = Path.Combine(outpath, tempname + ".dpg");
                 // This takes the output folder from the text box once, at construction time. Later
                 // edits to the box do not change this path.
                 _outputname = _outputtextbox.Text + "\\" + tempname + ".dpg";
@@ -121,7 +121,7 @@ namespace BralaNex.Class
             processStartInfo.CreateNoWindow = true;
             processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             processStartInfo.FileName = bat;
-            processStartInfo.WorkingDirectory = "C:\\";
+            processStartInfo.WorkingDirectory = Path.GetPathRoot(Application.StartupPath);
             processStartInfo.Arguments = arg;
             processStartInfo.RedirectStandardOutput = true;//콘솔창과 리다이렉션
             processStartInfo.UseShellExecute = false;//쉘을 사용할것인지 그것이 문제
@@ -195,7 +195,7 @@ namespace BralaNex.Class
                     processStartInfo.CreateNoWindow = true;
                     processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     processStartInfo.FileName = mencoderpath;
-                    processStartInfo.WorkingDirectory = "C:\\";
+                    processStartInfo.WorkingDirectory = Path.GetPathRoot(Application.StartupPath);
                     processStartInfo.Arguments = arg1;
                     processStartInfo.RedirectStandardOutput = true;//콘솔창과 리다이렉션
                     processStartInfo.UseShellExecute = false;//쉘을 사용할것인지 그것이 문제
@@ -226,12 +226,15 @@ namespace BralaNex.Class
                                         // anything that is not a number, which is caught below and
                                         // ends the encode with a message box.
                                         tempvalue = int.Parse(SncodingData[1].Substring(0, 2).Trim());
+                                        // The bar is set on the form's thread: under Mono,
+                                        // setting it from this worker thread races the form's
+                                        // own painting of it.
                                         if (tempvalue < 100 && tempvalue > 0)
                                         {
                                             // The encode takes 0 to 693 of a 1000-point bar: for
                                             // example 99% × 7 = 693. The remaining steps take it
                                             // to 800, 900, 950 and finally 1000.
-                                            _pg.Value = (tempvalue * 7);
+                                            _pg.Invoke(new MethodInvoker(delegate { _pg.Value = (tempvalue * 7); }));
                                         }
                                         _pg.Update();
                                         Application.DoEvents();
@@ -243,7 +246,7 @@ namespace BralaNex.Class
                     p.WaitForExit();
                     p.Dispose();
 
-                _pg.Value = 800;
+                _pg.Invoke(new MethodInvoker(delegate { _pg.Value = 800; }));
                 _pg.Update();
                 Application.DoEvents();
             }
@@ -273,7 +276,7 @@ namespace BralaNex.Class
 
                     exe(ffmpegexe, arg1);
 
-                    _pg.Value = 900;
+                    _pg.Invoke(new MethodInvoker(delegate { _pg.Value = 900; }));
                     _pg.Update();
                     Application.DoEvents();
                 }
@@ -303,7 +306,7 @@ namespace BralaNex.Class
                     // _dpgname. Only the existence check below shows that this happened.
                     exe(dpgexe, arg1);
 
-                    _pg.Value = 950;
+                    _pg.Invoke(new MethodInvoker(delegate { _pg.Value = 950; }));
                     _pg.Update();
                     Application.DoEvents();
 
@@ -359,7 +362,7 @@ namespace BralaNex.Class
                         disk.Dispose();
                     }
 
-                    _pg.Value = 1000;
+                    _pg.Invoke(new MethodInvoker(delegate { _pg.Value = 1000; }));
                     _pg.Update();
                     Application.DoEvents();
 
