@@ -605,13 +605,16 @@ namespace BralaNex
 		{			
 			this.EncodingCancel = false;
 
-			find_btn.Enabled = false;
-			encoding_btn.Enabled = false;
-			clear_btn.Enabled = false;
+			this.Invoke(new MethodInvoker(delegate
+			{
+				find_btn.Enabled = false;
+				encoding_btn.Enabled = false;
+				clear_btn.Enabled = false;
+			}));
 
-			// Runs on a worker thread yet touches buttons, lists and the progress bar directly;
-			// the loop reads the live item count, so rows added or erased mid-run shift which file
-			// pairs with which info row.
+			// Runs on a worker thread, so buttons, lists and the progress bar are changed on the
+			// form's thread through Invoke; the loop reads the live item count, so rows added or
+			// erased mid-run shift which file pairs with which info row.
 			for(int count = 0; count < files_list.Items.Count; count++)
 			{
 				// A cancel raised between files stops here; the flag is cleared before breaking so
@@ -701,17 +704,20 @@ namespace BralaNex
 				}
 			}
 
-			progressBar.Value = 0;
-			this.EncodingCancel = false;			
+			this.Invoke(new MethodInvoker(delegate
+			{
+				progressBar.Value = 0;
+				this.EncodingCancel = false;			
 
-			find_btn.Enabled = true;
-			encoding_btn.Enabled = true;
-			clear_btn.Enabled = true;
+				find_btn.Enabled = true;
+				encoding_btn.Enabled = true;
+				clear_btn.Enabled = true;
 
-			// Both lists are cleared after every run, cancelled or not, so the user must add files
-			// again.
-			this.info_list.Items.Clear();
-			this.files_list.Items.Clear();
+				// Both lists are cleared after every run, cancelled or not, so the user must add
+				// files again.
+				this.info_list.Items.Clear();
+				this.files_list.Items.Clear();
+			}));
 		}
 
 		/// <summary>
@@ -736,10 +742,13 @@ namespace BralaNex
 		private void setInfoList(int index, String info)
 		{
 			// Remove then insert at the same index replaces one row while keeping alignment with
-			// files_list.
-			info_list.Items.RemoveAt(index);
-			info_list.Items.Insert(index, info);	
-			info_list.Refresh();
+			// files_list; called from the encode thread, so it runs on the form's thread.
+			this.Invoke(new MethodInvoker(delegate
+			{
+				info_list.Items.RemoveAt(index);
+				info_list.Items.Insert(index, info);	
+				info_list.Refresh();
+			}));
 		}	
 
 		public TextBox getOutputTextBox()

@@ -19,6 +19,8 @@ public class FormTests : IDisposable
     public FormTests()
     {
         Directory.CreateDirectory(Dir);
+        // As under a debugger on Windows: a control touched off its own thread throws.
+        Control.CheckForIllegalCrossThreadCalls = true;
         form = new Form1();
         form.Show();
         Application.DoEvents();

@@ -349,15 +349,20 @@ namespace BralaNex.Class
                         }
                         else
                         {
-                            _form.WindowState = FormWindowState.Normal;
-                            System.Windows.Forms.MessageBox.Show("Not enough disk size. Select Output Folder", "Confirm");
-                            if (_folderdialog.ShowDialog() == DialogResult.OK)
+                            // This runs on the encode thread, so the window and dialogs are used
+                            // on the form's thread.
+                            _form.Invoke(new MethodInvoker(delegate
                             {
-                                _outputtextbox.Text = _folderdialog.SelectedPath;
-                                // Keeps the file's Temp name in the newly chosen folder. The free
-                                // space on that new drive is not checked again.
-                                dpgfile.MoveTo(_outputtextbox.Text + "\\" + dpgfile.Name);
-                            }
+                                _form.WindowState = FormWindowState.Normal;
+                                System.Windows.Forms.MessageBox.Show("Not enough disk size. Select Output Folder", "Confirm");
+                                if (_folderdialog.ShowDialog() == DialogResult.OK)
+                                {
+                                    _outputtextbox.Text = _folderdialog.SelectedPath;
+                                    // Keeps the file's Temp name in the newly chosen folder. The free
+                                    // space on that new drive is not checked again.
+                                    dpgfile.MoveTo(_outputtextbox.Text + "\\" + dpgfile.Name);
+                                }
+                            }));
                         }
                         disk.Dispose();
                     }
