@@ -179,6 +179,8 @@ public class FormTests : IDisposable
         File.WriteAllText(Path.Combine(Dir, "movie.smi"), "<SAMI><BODY>\n<SYNC Start=0><P>안녕\n<SYNC Start=1000><P>&nbsp;\n</BODY></SAMI>\n", new UTF8Encoding(true));
         string gone = Path.Combine(Dir, "gone.avi");
         string output = OutputFolder("out");
+        // A result of an earlier run is replaced.
+        File.WriteAllText(Path.Combine(output, "movie.dpg"), "old");
         form.getOutputTextBox().Text = output;
         Drop(clip, gone);
 

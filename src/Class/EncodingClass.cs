@@ -343,8 +343,11 @@ namespace BralaNex.Class
                         
                         // Moves only when the file is strictly smaller than the free space. If the
                         // user cancels the folder dialog, the .dpg file stays in Temp.
+                        // A .dpg of the same name already in the folder, from an earlier run, is
+                        // replaced.
                         if (dpgfile.Length < Convert.ToInt64(disk["FreeSpace"]))
                         {
+                            File.Delete(_outputname);
                             dpgfile.MoveTo(_outputname);
                         }
                         else
@@ -360,6 +363,7 @@ namespace BralaNex.Class
                                     _outputtextbox.Text = _folderdialog.SelectedPath;
                                     // Keeps the file's Temp name in the newly chosen folder. The free
                                     // space on that new drive is not checked again.
+                                    File.Delete(_outputtextbox.Text + "\\" + dpgfile.Name);
                                     dpgfile.MoveTo(_outputtextbox.Text + "\\" + dpgfile.Name);
                                 }
                             }));
