@@ -721,7 +721,9 @@ namespace BralaNex
 		}
 
 		/// <summary>
-		/// Matches by process name without extension and kills every live instance.
+		/// Matches by process name without extension and kills every live instance; one that
+		/// cannot be killed, such as another user's, is passed over so closing still saves and
+		/// cleans up.
 		/// </summary>
 		private void kill_Application(string program)
 		{
@@ -730,9 +732,15 @@ namespace BralaNex
 			
 			foreach(System.Diagnostics.Process p in process)
 			{				
-				if(p.HasExited == false)
+				try
 				{
-					p.Kill();
+					if(p.HasExited == false)
+					{
+						p.Kill();
+					}
+				}
+				catch
+				{
 				}
 			}
 			process.Initialize();

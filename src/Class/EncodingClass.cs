@@ -89,7 +89,7 @@ namespace BralaNex.Class
                 string outpath = Path.Combine(System.Windows.Forms.Application.StartupPath, "Temp");
                 // The subtitle file is expected next to the video, with the same name and an .smi
                 // extension.
-                _smiorigin = tfile.FullName.Replace(tfile.Extension, ".smi");
+                _smiorigin = Path.ChangeExtension(tfile.FullName, ".smi");
                 _sminame = Path.Combine(outpath, tempname + "_utf.smi");
                 _videoname = Path.Combine(outpath, tempname + ".m1v");
                 _audioname = Path.Combine(outpath, tempname + ".mp2");
@@ -112,8 +112,8 @@ namespace BralaNex.Class
         }
 
         /// <summary>
-        /// Runs a tool hidden and blocks until it exits. Standard output is redirected but never
-        /// read, so a tool that writes a lot of output can fill the pipe and never exit.
+        /// Runs a tool hidden and blocks until it exits. Standard output is redirected and read to
+        /// the end first, so a tool that writes a lot of output cannot fill the pipe and block.
         /// </summary>
         private void exe(string bat, string arg)
         {
@@ -128,6 +128,7 @@ namespace BralaNex.Class
             Process p = new Process();
             p.StartInfo = processStartInfo;
             p.Start();
+            p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             p.Dispose();
         }

@@ -87,9 +87,9 @@ namespace BralaNex.Class
                 {
                     for (int i = 0; i < sLength; i++)
                     {
-                        // Splitting on ':' keeps only the text up to the next colon. A value such
-                        // as a time "01:23:45" is cut to "01".
-                        String[] splitTemp = splitStr[i].Split(new char[] { ':' });
+                        // Splits on the first ':' only, so a value such as a time "01:23:45" or
+                        // a ratio "16:9" is kept whole.
+                        String[] splitTemp = splitStr[i].Split(new char[] { ':' }, 2);
                         
                         if (splitTemp.Length > 1)
                         {
