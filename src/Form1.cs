@@ -29,7 +29,7 @@ namespace BralaNex
 		private System.Windows.Forms.Button clear_btn;
 		private System.Windows.Forms.Button encoding_btn;
 		private System.Windows.Forms.ProgressBar progressBar;
-		private System.Windows.Forms.NotifyIcon treiIcon;
+		private System.Windows.Forms.NotifyIcon trayIcon;
 		private System.Windows.Forms.FolderBrowserDialog output_dig;
 		private System.Windows.Forms.OpenFileDialog add_dig;
 		/// <summary>
@@ -84,7 +84,7 @@ namespace BralaNex
 			this.label4 = new System.Windows.Forms.Label();
 			this.tabPage2 = new System.Windows.Forms.TabPage();
 			this.about_txt = new System.Windows.Forms.RichTextBox();
-			this.treiIcon = new System.Windows.Forms.NotifyIcon(this.components);
+			this.trayIcon = new System.Windows.Forms.NotifyIcon(this.components);
 			this.output_dig = new System.Windows.Forms.FolderBrowserDialog();
 			this.add_dig = new System.Windows.Forms.OpenFileDialog();
 			this.tabControl1.SuspendLayout();
@@ -252,11 +252,11 @@ namespace BralaNex
 			this.about_txt.TabIndex = 0;
 			this.about_txt.Text = "";
 			// 
-			// treiIcon
+			// trayIcon
 			// 
-			this.treiIcon.Icon = ((System.Drawing.Icon)(resources.GetObject("treiIcon.Icon")));
-			this.treiIcon.Text = "Vellara DPG Encoder";
-			this.treiIcon.DoubleClick += new System.EventHandler(this.treiIcon_DoubleClick);
+			this.trayIcon.Icon = ((System.Drawing.Icon)(resources.GetObject("trayIcon.Icon")));
+			this.trayIcon.Text = "Vellara DPG Encoder";
+			this.trayIcon.DoubleClick += new System.EventHandler(this.trayIcon_DoubleClick);
 			// 
 			// output_dig
 			// 
@@ -439,7 +439,7 @@ namespace BralaNex
 		{
 			if(this.WindowState == FormWindowState.Minimized)
 			{
-				treiIcon.Visible = true;
+				trayIcon.Visible = true;
 				// Hides the minimized window from the taskbar; the tray icon double-click is the
 				// only way back.
 				this.ShowInTaskbar = false;
@@ -447,9 +447,9 @@ namespace BralaNex
 		}
 
 
-		private void treiIcon_DoubleClick(object sender, System.EventArgs e)
+		private void trayIcon_DoubleClick(object sender, System.EventArgs e)
 		{
-			treiIcon.Visible = false;
+			trayIcon.Visible = false;
 			this.ShowInTaskbar = true;
 			this.WindowState = FormWindowState.Normal;
 		}

@@ -128,7 +128,7 @@ public class FormTests : IDisposable
     [Fact]
     public void MinimizeGoesToTheTrayAndDoubleClickRestores()
     {
-        NotifyIcon tray = (NotifyIcon)typeof(Form1).GetField("treiIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        NotifyIcon tray = (NotifyIcon)typeof(Form1).GetField("trayIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 
         form.WindowState = FormWindowState.Minimized;
         Until(() => tray.Visible, "no tray icon");
