@@ -580,9 +580,9 @@ namespace BralaNex
 					{
 						// Background thread so a still-running encode does not keep the process
 						// alive after the form closes.
-						Thread encodeThrad =  new Thread(new ThreadStart(Encoding));
-						encodeThrad.IsBackground = true;
-						encodeThrad.Start();
+						Thread encodeThread =  new Thread(new ThreadStart(Encoding));
+						encodeThread.IsBackground = true;
+						encodeThread.Start();
 					}
 					else
 					{
@@ -769,7 +769,7 @@ namespace BralaNex
 			return this.output_dig;
 		}
 
-		public ProgressBar getPorgressBar()
+		public ProgressBar getProgressBar()
 		{
 			return this.progressBar;
 		}

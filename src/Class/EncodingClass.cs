@@ -38,7 +38,7 @@ namespace BralaNex.Class
             _audioname = "";
             _outputname = "";
             _form = form;
-            _pg = form.getPorgressBar();
+            _pg = form.getProgressBar();
             _outputtextbox = form.getOutputTextBox();
             _folderdialog = form.getFolderDialog();
 
