@@ -30,8 +30,8 @@ namespace BralaNex
 		private System.Windows.Forms.Button encoding_btn;
 		private System.Windows.Forms.ProgressBar progressBar;
 		private System.Windows.Forms.NotifyIcon trayIcon;
-		private System.Windows.Forms.FolderBrowserDialog output_dig;
-		private System.Windows.Forms.OpenFileDialog add_dig;
+		private System.Windows.Forms.FolderBrowserDialog output_dlg;
+		private System.Windows.Forms.OpenFileDialog add_dlg;
 		/// <summary>
 		/// 필수 디자이너 변수입니다.
 		/// </summary>
@@ -85,8 +85,8 @@ namespace BralaNex
 			this.tabPage2 = new System.Windows.Forms.TabPage();
 			this.about_txt = new System.Windows.Forms.RichTextBox();
 			this.trayIcon = new System.Windows.Forms.NotifyIcon(this.components);
-			this.output_dig = new System.Windows.Forms.FolderBrowserDialog();
-			this.add_dig = new System.Windows.Forms.OpenFileDialog();
+			this.output_dlg = new System.Windows.Forms.FolderBrowserDialog();
+			this.add_dlg = new System.Windows.Forms.OpenFileDialog();
 			this.tabControl1.SuspendLayout();
 			this.tabPage1.SuspendLayout();
 			this.tabPage2.SuspendLayout();
@@ -258,15 +258,15 @@ namespace BralaNex
 			this.trayIcon.Text = "Vellara DPG Encoder";
 			this.trayIcon.DoubleClick += new System.EventHandler(this.trayIcon_DoubleClick);
 			// 
-			// output_dig
+			// output_dlg
 			// 
-			this.output_dig.Description = "Select the folder \nwhere the file which is converted will enter.";
+			this.output_dlg.Description = "Select the folder \nwhere the file which is converted will enter.";
 			// 
-			// add_dig
+			// add_dlg
 			// 
-			this.add_dig.Filter = "Media Files|*.avi;*.divx;*.ogm;*.mkv;*.mp4;*.k3g;*.skm;*.asf;*.wmv;*.mpg|All Fil" +
+			this.add_dlg.Filter = "Media Files|*.avi;*.divx;*.ogm;*.mkv;*.mp4;*.k3g;*.skm;*.asf;*.wmv;*.mpg|All Fil" +
 				"es|*.*";
-			this.add_dig.Multiselect = true;
+			this.add_dlg.Multiselect = true;
 			// 
 			// Form1
 			// 
@@ -511,10 +511,10 @@ namespace BralaNex
 		{
 			Application.DoEvents();
 
-			add_dig.FileName = "";
-			if(add_dig.ShowDialog() == DialogResult.OK)
+			add_dlg.FileName = "";
+			if(add_dlg.ShowDialog() == DialogResult.OK)
 			{
-				string[] fileInformation = add_dig.FileNames;
+				string[] fileInformation = add_dlg.FileNames;
 				for(int count = 0; count < fileInformation.Length; count++)
 				{
 					files_list.Items.Add(fileInformation[count]);
@@ -537,10 +537,10 @@ namespace BralaNex
 
 		private void find_btn_Click(object sender, System.EventArgs e)
 		{
-			output_dig.SelectedPath = (outputFolder_txt.Text != string.Empty) ? outputFolder_txt.Text : "C:\\"; 
-			if(output_dig.ShowDialog() == DialogResult.OK)
+			output_dlg.SelectedPath = (outputFolder_txt.Text != string.Empty) ? outputFolder_txt.Text : "C:\\"; 
+			if(output_dlg.ShowDialog() == DialogResult.OK)
 			{
-				outputFolder_txt.Text = output_dig.SelectedPath;
+				outputFolder_txt.Text = output_dlg.SelectedPath;
 			}
 		}
 
@@ -766,7 +766,7 @@ namespace BralaNex
 
 		public FolderBrowserDialog getFolderDialog()
 		{
-			return this.output_dig;
+			return this.output_dlg;
 		}
 
 		public ProgressBar getProgressBar()
