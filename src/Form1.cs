@@ -626,7 +626,7 @@ namespace BralaNex
 
 					string ratio = "4/3";
 
-					string x264fps = "15";
+					string fps = "15";
 
 					string[] temp;				
 
@@ -642,10 +642,10 @@ namespace BralaNex
 						if(temp.Length > 1)
 						{
 							ratio = temp[1].Trim();
-							x264fps = temp[2].Trim();
+							fps = temp[2].Trim();
 						}
 
-						Class.EncodingClass encoder =  new BralaNex.Class.EncodingClass(filename, ratio, x264fps, this);
+						Class.EncodingClass encoder =  new BralaNex.Class.EncodingClass(filename, ratio, fps, this);
 
 						// Each stage re-checks the flag because the cancel button kills the
 						// running encoder process, and the following stage must not start on

@@ -46,14 +46,14 @@ namespace BralaNex.Class
             // The frame rate is only kept at 25 when it is a whole number written with ".000" and
             // is at least 25. For example "29.970" gives 15, "25.000" gives 25, and "30" (no dot)
             // gives 15.
-            string[] strSncoding = fps.Split(new char[] { '.' });
-            if (strSncoding.Length > 1)
+            string[] splitFps = fps.Split(new char[] { '.' });
+            if (splitFps.Length > 1)
             {
-                if (strSncoding[1] == "000")
+                if (splitFps[1] == "000")
                 {
                     // This throws FormatException if the part before the dot is not numeric, which
                     // aborts the constructor.
-                    int t = int.Parse(strSncoding[0]);
+                    int t = int.Parse(splitFps[0]);
                     if (t >= 25)
                     {
                         _fps = "25";
@@ -210,7 +210,7 @@ namespace BralaNex.Class
                     while (!p.HasExited)
                     {
                         string txt;
-                        String[] SncodingData;
+                        String[] splitProgress;
                         int tempvalue;
                         txt = p.StandardOutput.ReadLine();
                         if (txt != null)
@@ -219,14 +219,14 @@ namespace BralaNex.Class
                             {
                                 if (txt.Substring(0, 3) == "Pos")
                                 {
-                                    SncodingData = txt.Split(new char[] { '(' });
-                                    if (SncodingData.Length > 1)
+                                    splitProgress = txt.Split(new char[] { '(' });
+                                    if (splitProgress.Length > 1)
                                     {
                                         // Takes the first two characters after "(" as the
                                         // percentage, so "( 5%)" becomes 5. int.Parse throws on
                                         // anything that is not a number, which is caught below and
                                         // ends the encode with a message box.
-                                        tempvalue = int.Parse(SncodingData[1].Substring(0, 2).Trim());
+                                        tempvalue = int.Parse(splitProgress[1].Substring(0, 2).Trim());
                                         // The bar is set on the form's thread: under Mono,
                                         // setting it from this worker thread races the form's
                                         // own painting of it.

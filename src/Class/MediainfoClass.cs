@@ -37,15 +37,15 @@ namespace BralaNex.Class
         {
             string retstr = string.Empty;
 
-            string battxtpath = System.Windows.Forms.Application.StartupPath + "\\Support\\mediainfo.exe";
+            string mediainfopath = System.Windows.Forms.Application.StartupPath + "\\Support\\mediainfo.exe";
             string arg1 = "-f ";
             arg1 += "\"" + _name + "\"";
 
             try
             {
-                ProcessStartInfo processStartInfo = new ProcessStartInfo(battxtpath);
+                ProcessStartInfo processStartInfo = new ProcessStartInfo(mediainfopath);
                 processStartInfo.CreateNoWindow = true;
-                processStartInfo.FileName = battxtpath;
+                processStartInfo.FileName = mediainfopath;
                 processStartInfo.WorkingDirectory = Path.GetPathRoot(Application.StartupPath);
                 processStartInfo.Arguments = arg1;
                 processStartInfo.RedirectStandardOutput = true;//콘솔창과 리다이렉션
