@@ -16,6 +16,13 @@ public class FormTests : IDisposable
     readonly Form1 form;
     readonly List<string> rows = new List<string>();
 
+    static FormTests()
+    {
+        // xunit's runner starts a timer on the thread pool as it returns. Under Mono, the first
+        // timer of a process, made while the process ends, aborts the runtime: make it here.
+        System.Threading.Tasks.Task.Delay(1).Wait();
+    }
+
     public FormTests()
     {
         Directory.CreateDirectory(Dir);
